@@ -79,7 +79,7 @@ namespace Wc3Sound {
             _btnWar3 = FlatButton("指定魔兽目录…", Color.White, 130, (s, e) => PickWar3());
             _btnWar3.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             head.Controls.AddRange(new Control[] { title, _hint, _btnUpdate, _btnWar3 });
-            head.Resize += (s, e) => { _btnUpdate.Location = new Point(head.Width - _btnUpdate.Width - 18, 16); _btnWar3.Location = new Point(_btnUpdate.Left - _btnWar3.Width - 10, 16); };
+            head.Layout += (s, e) => { _btnUpdate.Location = new Point(head.Width - _btnUpdate.Width - 18, 16); _btnWar3.Location = new Point(_btnUpdate.Left - _btnWar3.Width - 10, 16); };
 
             // ---------------- 工具条 ----------------
             var bar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.White };
@@ -93,7 +93,7 @@ namespace Wc3Sound {
             _btnCopy = FlatButton("复制英文名", Accent2, 104, (s, e) => CopyEnglish(), true);
             _btnReload = FlatButton("重新载入", Color.White, 86, (s, e) => LoadData());
             bar.Controls.AddRange(new Control[] { sl, _search, _btnPlay, _btnStop, _btnCopy, _btnReload });
-            bar.Resize += (s, e) => {
+            bar.Layout += (s, e) => {
                 var x = _search.Right + 14;
                 foreach (var b in new[] { _btnPlay, _btnStop, _btnCopy }) { b.Location = new Point(x, 9); x = b.Right + 8; }
                 _btnReload.Location = new Point(bar.Width - _btnReload.Width - 18, 9);

@@ -70,6 +70,16 @@ namespace Wc3Sound.Tests
         }
 
         [Fact]
+        public void HeaderButtonsStandAtTheRightEdge()
+        {
+            Button update = Ui.Button(_form, "检查更新"), war3 = Ui.Button(_form, "指定魔兽目录…"), reload = Ui.Button(_form, "重新载入");
+            Assert.Equal(18, update.Parent.Width - update.Right);
+            Assert.Equal(10, update.Left - war3.Right);
+            Assert.Equal(18, reload.Parent.Width - reload.Right);
+            Assert.True(war3.Left > Ui.Button(_form, "复制英文名").Left);
+        }
+
+        [Fact]
         public void TreeFiltersTheList()
         {
             _tree.SelectedNode = _tree.Nodes[0];
