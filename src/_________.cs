@@ -136,6 +136,7 @@ namespace Wc3Sound {
             };
             var menu = new ContextMenuStrip();
             menu.Items.Add("▶  播放这个声音", null, (s, e) => PlayCurrent());
+            menu.Items.Add("诊断（放不出声时看这里）", null, (s, e) => Diagnose());
             menu.Items.Add(new ToolStripSeparator());
             var miNote = new ToolStripMenuItem("✎  设置备注（改成我熟悉的名字）…", null, (s, e) => SetNote()) { Font = new Font(menu.Font, FontStyle.Bold) };
             miNote.ShortcutKeyDisplayString = "F2";
@@ -463,6 +464,16 @@ namespace Wc3Sound {
                 lastFail = ret;
             }
             SetStatus("播放失败（" + (e.Files.Length == 1 ? e.Files[0] : "该条目的文件") + "）：" + (lastFail ?? "未知原因"));
+        }
+        // 诊断：载入报告 + 各包里的块表信息 + 各种播放方式的试放结果，显示在详情面板
+        private void Diagnose() {
+            var e = Current();
+            if (e == null) { SetStatus("先在列表里选一个声音"); return; }
+            if (_data == null) return;
+            string full = (e.DirBase ?? "").TrimEnd('\\') + "\\" + e.Files[0];
+            _detail.Text = _data.LoadReport + "\r\n" + _data.BlockInfo(full) + "\r\n"
+                + AudioPlayer.Test(_data.GetAudio(e, e.Files[0]), e.Files[0]);
+            _detailTitle.Text = "诊断 · " + e.Display;
         }
         private void CopyEnglish() {
             var e = Current();

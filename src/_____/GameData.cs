@@ -222,6 +222,20 @@ namespace Wc3Sound
             return "";
         }
 
+        // 诊断用：按 Order 列出每个含这个文件的包里的块表信息
+        public string BlockInfo(string internalPath)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (string n in Order)
+            {
+                MpqArchive a;
+                if (!_mpq.TryGetValue(n, out a)) continue;
+                string info = a.BlockInfo(internalPath);
+                if (info != null) sb.Append(n + ".mpq  " + info);
+            }
+            return sb.Length > 0 ? sb.ToString() : "各包里都没有 " + internalPath + "\r\n";
+        }
+
         // ----- 解析名字词典 -----
         private void BuildDictionary()
         {

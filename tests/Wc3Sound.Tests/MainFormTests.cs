@@ -175,5 +175,18 @@ namespace Wc3Sound.Tests
             Assert.Equal("已清除备注：WaterfallLoop", Status);
             Assert.Null(Notes.Get("WaterfallLoop"));
         }
+
+        [Fact]
+        public void DiagnoseShowsReportBlocksAndPlaybackTrial()
+        {
+            Menu("诊断");
+            Assert.Equal("先在列表里选一个声音", Status);
+            Select("MetalHeavyChopFlesh");
+            Menu("诊断");
+            Assert.Contains("已载入：war3patch、War3xLocal、War3x、war3", _detail.Text);
+            Assert.Contains("war3patch.mpq  flags=0x80000000", _detail.Text);
+            Assert.Contains("war3.mpq  flags=0x80030000", _detail.Text);
+            Assert.Contains("MCI/waveaudio : OK", _detail.Text);
+        }
     }
 }
