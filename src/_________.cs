@@ -323,9 +323,9 @@ namespace Wc3Sound {
                     (x.EnglishName ?? "").ToLowerInvariant().Contains(q) ||
                     string.Join(",", x.Files).ToLowerInvariant().Contains(q));
             }
+            string keepKey = (Current() == null) ? null : Current().EnglishName;
             _view = items.ToList();
 
-            string keepKey = (Current() == null) ? null : Current().EnglishName;
             _list.BeginUpdate();
             _list.Items.Clear();
             int restore = -1;

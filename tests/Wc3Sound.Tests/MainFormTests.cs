@@ -95,15 +95,17 @@ namespace Wc3Sound.Tests
         [Fact]
         public void SearchFindsNamesAndFilesAndClearingRestoresTheTree()
         {
-            _tree.SelectedNode = Node(_tree.Nodes[0].Nodes, "单位语音");
+            _tree.SelectedNode = _tree.Nodes[0];
+            Select("BlizzardLoop");
+            _search.Text = "loop";
+            Assert.Equal(new[] { "BlizzardLoop", "WaterfallLoop" }, Listed());
+            Assert.True(_list.Items[0].Selected);   // 选中的条目还选着
             _search.Text = "暴风雪";
             Assert.Equal(new[] { "BlizzardLoop" }, Listed());
-            _search.Text = "waterfallloop";
-            Assert.Equal(new[] { "WaterfallLoop" }, Listed());
             _search.Text = "Ashenvale.mid";
             Assert.Equal(new[] { "AshenvaleDay" }, Listed());
             _search.Text = "";
-            Assert.Equal(new[] { "SpellBreakerWhat", "FootmanYes" }, Listed());
+            Assert.Equal(7, _list.Items.Count);
         }
 
         [Fact]
