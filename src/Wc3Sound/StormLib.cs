@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Wc3Sound
@@ -54,7 +55,8 @@ namespace Wc3Sound
             IntPtr mpq;
             if (!_archives.TryGetValue(mpqPath, out mpq))
             {
-                if (!SFileOpenArchive(mpqPath, 0, ReadOnly, out mpq)) mpq = IntPtr.Zero;
+                // 不存在的包不交给 StormLib：libstorm 9.22 打开失败时会关掉 0 号文件描述符，Mono 随后打开文件就崩溃
+                if (!File.Exists(mpqPath) || !SFileOpenArchive(mpqPath, 0, ReadOnly, out mpq)) mpq = IntPtr.Zero;
                 _archives[mpqPath] = mpq;
             }
             IntPtr file;

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -37,10 +38,15 @@ namespace Wc3Sound.Tests
                 server.Start();
                 ThreadPool.QueueUserWorkItem(delegate
                 {
-                    HttpListenerContext c = server.GetContext();
-                    byte[] body = Encoding.UTF8.GetBytes(manifest);
-                    c.Response.OutputStream.Write(body, 0, body.Length);
-                    c.Response.Close();
+                    try
+                    {
+                        HttpListenerContext c = server.GetContext();
+                        byte[] body = Encoding.UTF8.GetBytes(manifest);
+                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                    catch (HttpListenerException) { }   // 没来请求就关了：断言那边会报
+                    catch (ObjectDisposedException) { }
                 });
                 PointAt(prefix + "version.txt");
                 return Ui.MessageOf(() => Updater.CheckInteractively(null));
