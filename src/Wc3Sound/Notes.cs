@@ -21,7 +21,7 @@ namespace Wc3Sound
         public static string Get(string englishName)
         {
             string v;
-            return englishName != null && _notes.TryGetValue(englishName, out v) ? v : null;
+            return _notes.TryGetValue(englishName, out v) ? v : null;
         }
 
         /// 空值 = 删掉这条备注；改完立刻存盘

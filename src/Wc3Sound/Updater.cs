@@ -15,11 +15,14 @@ namespace Wc3Sound
         /// 正在运行的版本 = 程序集版本
         private static Version Current { get { return typeof(Updater).Assembly.GetName().Version; } }
 
-        /// 取清单：[0] 最新版本，[1] 下载页
-        private static string[] Fetch(string url)
+        /// 取清单：返回最新版本号，page 是下载页（清单没写就用清单地址）
+        private static Version Fetch(string url, out string page)
         {
+            string[] m;
             using (WebClient wc = new WebClient { Encoding = Encoding.UTF8 })
-                return wc.DownloadString(url).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                m = wc.DownloadString(url).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            page = m.Length > 1 ? m[1].Trim() : url;
+            return new Version(m[0].Trim());
         }
 
         /// 「检查更新」按钮：结果总用对话框告诉用户
@@ -33,19 +36,18 @@ namespace Wc3Sound
                     Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            string[] m;
+            string page;
             Version latest;
             try
             {
-                m = Fetch(url);
-                latest = new Version(m[0].Trim());
+                latest = Fetch(url, out page);
             }
             catch (Exception ex)
             {
                 MessageBox.Show(owner, "检查更新失败：" + ex.Message, Caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            if (latest > Current) Offer(owner, latest, m.Length > 1 ? m[1].Trim() : url);
+            if (latest > Current) Offer(owner, latest, page);
             else MessageBox.Show(owner, "已经是最新版本（" + Current + "）。", Caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
@@ -59,10 +61,10 @@ namespace Wc3Sound
             {
                 try
                 {
-                    string[] m = Fetch(url);
-                    Version latest = new Version(m[0].Trim());
+                    string page;
+                    Version latest = Fetch(url, out page);
                     if (latest > Current)
-                        form.BeginInvoke((MethodInvoker)delegate { Offer(form, latest, m.Length > 1 ? m[1].Trim() : url); });
+                        form.BeginInvoke((MethodInvoker)delegate { Offer(form, latest, page); });
                 }
                 catch { }
             });
