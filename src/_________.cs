@@ -56,6 +56,7 @@ namespace Wc3Sound {
             DoubleBuffered = true;
             BuildUi();
             Shown += (s, e) => {
+                _splitMain.SplitterDistance = (int)Math.Round(292 * UiScale.LayoutScale); // 初始化时容器还没有宽度，292 被压窄了；缩放后再按倍率放回
                 NativeCue.SetCue(_search, "中文名 / 备注名 / 英文条目名 / 文件名，回车播放");
                 LoadData();
                 if (!_noUpdate) { Updater.AttachToForm(this); }

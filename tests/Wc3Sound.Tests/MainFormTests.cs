@@ -67,6 +67,7 @@ namespace Wc3Sound.Tests
                 _tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
             Assert.Equal("背景音乐（2）", _tree.Nodes[1].Nodes[0].Text);
             Assert.Equal(9, _list.Items.Count);
+            Assert.True(_tree.Width >= Ui.Find<SplitContainer>(_form).Panel1MinSize);
         }
 
         [Fact]
