@@ -466,7 +466,17 @@ namespace Wc3Sound
             uint key2 = HashString(key, 3);
             if (fixk) key2 = (key2 + offset) ^ usize;
 
-            // 非压缩文件
+            // 非压缩文件：分扇区存储时每个扇区用 key2 + 扇区号解密
+            if (!comp && enc && !single)
+            {
+                MemoryStream us = new MemoryStream();
+                for (long i = 0; i * _blockSize < raw.Length; i++)
+                {
+                    byte[] s = Decrypt(Sub(raw, (int)(i * _blockSize), (int)_blockSize), key2 + (uint)i);
+                    us.Write(s, 0, s.Length);
+                }
+                return Trim(us.ToArray(), (int)usize);
+            }
             if (!comp) return Trim(enc ? Decrypt(raw, key2) : raw, (int)usize);
             // 非分扇区存储（FLAG_SINGLE_UNIT=0x01000000）：整块一次解压
             if (single)

@@ -53,6 +53,16 @@ namespace Wc3Sound.Tests
                 Assert.Equal(War3Fixture.Wav800, a.Extract(War3Fixture.BlizzardFile));   // zlib + 加密
                 Assert.Equal(War3Fixture.Wav800, storm.Extract(war3, War3Fixture.BlizzardFile));
             }
+            // 比一个扇区长的存储 + 加密文件：每个扇区各用自己的密钥
+            byte[] big = Enumerable.Range(0, 9000).Select(i => (byte)(i * 7)).ToArray();
+            string path = Path.Combine(War3Fixture.Dir, "..", "sectors.mpq");
+            MpqWriter.Write(path, new MpqFile("big.wav", big, Pack.Stored, true));
+            using (MpqArchive a = new MpqArchive(path))
+            using (StormLib storm = new StormLib())
+            {
+                Assert.Equal(big, storm.Extract(path, "big.wav"));
+                Assert.Equal(big, a.Extract("big.wav"));
+            }
         }
 
         [Fact]

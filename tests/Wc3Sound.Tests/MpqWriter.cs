@@ -50,7 +50,12 @@ namespace Wc3Sound.Tests
                     key = (key + offset) ^ (uint)f.Data.Length;
                 }
                 byte[] blob;
-                if (f.Pack == Pack.Stored) blob = f.Encrypted ? Encrypt(f.Data, key) : f.Data;
+                if (f.Pack == Pack.Stored)
+                {
+                    blob = (byte[])f.Data.Clone();   // 加密时每个扇区各用 key + 扇区号
+                    for (int i = 0; f.Encrypted && i < blob.Length; i += Sector)
+                        Encrypt(blob.Skip(i).Take(Sector).ToArray(), key + (uint)(i / Sector)).CopyTo(blob, i);
+                }
                 else
                 {
                     flags |= 0x00000200;
