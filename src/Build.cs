@@ -275,12 +275,12 @@ namespace Wc3Sound
                 byte[] hdr = ReadAt(off, 32);
                 if (Encoding.ASCII.GetString(hdr, 0, 4) == "MPQ\x1A") { pos = off; break; }
             }
-            if (pos < 0) throw new IOException("不是 MPQ 文件：" + path);
+            if (pos < 0) { _fs.Dispose(); throw new IOException("不是 MPQ 文件：" + path); }
 
             byte[] h = ReadAt(pos, 32);
             _base = pos;
             ushort sectorShift = BitConverter.ToUInt16(h, 14);
-            if (sectorShift > 22) throw new IOException("MPQ 扇区大小无效：" + path);
+            if (sectorShift > 22) { _fs.Dispose(); throw new IOException("MPQ 扇区大小无效：" + path); }
             _blockSize = 512u << sectorShift;
             uint hashOff = BitConverter.ToUInt32(h, 16);
             uint blockOff = BitConverter.ToUInt32(h, 20);
@@ -289,7 +289,7 @@ namespace Wc3Sound
 
             long hashBytes = (long)_hashTableSize * 16;
             long blockBytes = (long)_blockTableSize * 16;
-            if (hashBytes > len || blockBytes > len) throw new IOException("MPQ 表大小无效：" + path);
+            if (hashBytes > len || blockBytes > len) { _fs.Dispose(); throw new IOException("MPQ 表大小无效：" + path); }
 
             byte[] ht = ReadAt(hashOff + _base, (int)hashBytes);
             byte[] bt = ReadAt(blockOff + _base, (int)blockBytes);
@@ -500,8 +500,8 @@ namespace Wc3Sound
                 byte[] d = Sub(raw, (int)start, (int)(end - start));
                 if (enc) d = Decrypt(d, key2 + (uint)i);
                 int expect = (int)Math.Min(_blockSize, usize - i * _blockSize);
-                // end-start 不小于 blockSize 意味「这个扇区没压缩」
-                if (end - start >= _blockSize) { parts.Add(Trim(d, expect)); continue; }
+                // end-start 不小于这个扇区应有的长度意味「这个扇区没压缩」
+                if (end - start >= expect) { parts.Add(Trim(d, expect)); continue; }
                 byte[] dec = Decompress(d, flags, expect);
                 if (dec.Length < expect) LastIncomplete = true;
                 parts.Add(dec);
@@ -529,13 +529,15 @@ namespace Wc3Sound
             return r;
         }
 
-        /// 按首字节选择解压方式：0x02=deflate, 0x08=PKWARE Implode。
+        /// 按首字节选择解压方式：0x02=deflate, 0x08=PKWARE Implode；
+        /// 只有 IMPLODE 标志（0x100）时扇区没有首字节，整段按 PKWARE 解。
         /// 解不出来时原样返回（截到期望长度）
         private static byte[] Decompress(byte[] buf, uint flags, int expect)
         {
             if (buf.Length == 0) return new byte[0];
-            byte method = buf[0];
-            byte[] body = Sub(buf, 1, buf.Length - 1);
+            bool implode = (flags & 0x00000200) == 0;
+            byte method = implode ? (byte)0x08 : buf[0];
+            byte[] body = implode ? buf : Sub(buf, 1, buf.Length - 1);
             try
             {
                 if (method == 0x02)
