@@ -139,11 +139,16 @@ namespace Wc3Sound
                 mp.Open(new Uri(tmp));
                 DateTime until = DateTime.Now;
                 while (!mp.NaturalDuration.HasTimeSpan && (DateTime.Now - until).TotalMilliseconds < 1500)
-                    System.Threading.Thread.Sleep(100);
+                {
+                    // 边等边处理消息：MediaPlayer 的异步打开要靠本线程的消息循环才能完成
+                    System.Windows.Forms.Application.DoEvents();
+                    System.Threading.Thread.Sleep(10);
+                }
                 sb.AppendLine("  MediaPlayer : " + (mp.NaturalDuration.HasTimeSpan ? "OK  时长=" + mp.NaturalDuration.TimeSpan.TotalSeconds.ToString("0.0") + "s" : "打不开（拿不到时长）"));
                 mp.Close();
             }
             catch (Exception ex) { sb.AppendLine("  MediaPlayer : 异常 " + ex.Message); }
+            try { File.Delete(tmp); } catch { }
 
             return sb.ToString();
         }
