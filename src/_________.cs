@@ -22,6 +22,7 @@ namespace Wc3Sound {
         private GameData _data;
         private readonly bool _noUpdate;
         private readonly Random _rnd = new Random();
+        private readonly Font _catFont = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);   // 分类节点的粗体，每次重建树都共用这一个
         private AudioPlayer _player = new AudioPlayer();
         private List<SoundEntry> _view = new List<SoundEntry>();
 
@@ -268,7 +269,7 @@ namespace Wc3Sound {
             foreach (var cat in catOrder) {
                 var sub = _data.Entries.Where(x => x.Category == cat).ToList();
                 if (sub.Count == 0) continue;
-                var node = new TreeNode(string.Format("{0}（{1}）", cat, sub.Count)) { Tag = cat, ImageKey = "cat", SelectedImageKey = "cat", NodeFont = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold) };
+                var node = new TreeNode(string.Format("{0}（{1}）", cat, sub.Count)) { Tag = cat, ImageKey = "cat", SelectedImageKey = "cat", NodeFont = _catFont };
                 foreach (var grp in sub.GroupBy(x => x.Group).OrderBy(g => g.Key))
                     node.Nodes.Add(new TreeNode(string.Format("{0}（{1}）", grp.Key, grp.Count())) { Tag = cat + "\u0001" + grp.Key, ImageKey = "grp", SelectedImageKey = "grp" });
                 nSound.Nodes.Add(node);
@@ -276,7 +277,7 @@ namespace Wc3Sound {
             // 背景音乐：按分组列出
             var musics = _data.Entries.Where(x => x.IsMusic).ToList();
             if (musics.Count > 0) {
-                var node = new TreeNode(string.Format("背景音乐（{0}）", musics.Count)) { Tag = "背景音乐", ImageKey = "cat", SelectedImageKey = "cat", NodeFont = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold) };
+                var node = new TreeNode(string.Format("背景音乐（{0}）", musics.Count)) { Tag = "背景音乐", ImageKey = "cat", SelectedImageKey = "cat", NodeFont = _catFont };
                 foreach (var grp in musics.GroupBy(x => x.Group))
                     node.Nodes.Add(new TreeNode(string.Format("{0}（{1}）", grp.Key, grp.Count())) { Tag = "背景音乐\u0001" + grp.Key, ImageKey = "grp", SelectedImageKey = "grp" });
                 nMusic.Nodes.Add(node);
@@ -445,9 +446,10 @@ namespace Wc3Sound {
             if (e == null) { SetStatus("先在列表里选一个声音"); return; }
             if (_data == null) return;
             // 一个条目里有几个 .wav 时"随机挑"：被挑中的排到最前面，其余的作为后备；单文件条目原样返回（OrderBy 稳定排序）
+            string pick = e.Files[_rnd.Next(e.Files.Length)];
             var order = (e.Files.Length == 1)
                 ? e.Files.ToArray()
-                : e.Files.OrderBy(x => x == e.Files[_rnd.Next(e.Files.Length)] ? 0 : 1).ToArray();
+                : e.Files.OrderBy(x => x == pick ? 0 : 1).ToArray();
 
             string lastFail = null;
             foreach (string f in order) {
@@ -479,34 +481,35 @@ namespace Wc3Sound {
         private void CopyEnglish() {
             var e = Current();
             if (e == null) { SetStatus("先在列表里选一个声音"); return; }
-            TrySetClipboard(e.EnglishName);
+            if (!TrySetClipboard(e.EnglishName)) return;
             SetStatus("已复制英文条目名：" + e.EnglishName + "   → 到编辑器「模块 → 声音编辑器(F5)」里搜索它");
         }
         private void CopyFileName() {
             var e = Current();
             if (e == null) return;
-            TrySetClipboard(string.Join(",", e.Files));
+            if (!TrySetClipboard(string.Join(",", e.Files))) return;
             SetStatus("已复制文件名：" + string.Join(",", e.Files));
         }
         private void CopyChinese() {
             var e = Current();
             if (e == null) return;
-            TrySetClipboard(e.ChineseName);
+            if (!TrySetClipboard(e.ChineseName)) return;
             SetStatus("已复制中文名：" + e.ChineseName);
         }
         private void CopyFullPath() {
             var e = Current();
             if (e == null) return;
             string full = (e.DirBase ?? "").TrimEnd('\\') + "\\" + e.Files[0];
-            TrySetClipboard(full);
+            if (!TrySetClipboard(full)) return;
             SetStatus("已复制路径：" + full);
         }
-        private void TrySetClipboard(string s) {
+        private bool TrySetClipboard(string s) {
             try { Clipboard.SetText(s); }
             catch {
                 // 剪贴板被别的程序占着时，用数据对象再试一次
-                try { Clipboard.SetDataObject((object)s, true); } catch { }
+                try { Clipboard.SetDataObject((object)s, true); } catch { SetStatus("复制失败：剪贴板被别的程序占着，请稍后再试"); return false; }
             }
+            return true;
         }
     }
 }
