@@ -73,7 +73,6 @@ namespace Wc3Sound
         static void FillAck(SoundEntry e, NameContext ctx)
         {
             string en = e.EnglishName;
-            string eventCn = "";
             string ev = "";
             foreach (string p in AckEvents)
             {
@@ -104,10 +103,10 @@ namespace Wc3Sound
             }
             string race = Lookup(ctx.RaceBySoundSet, en) ?? Lookup(ctx.RaceByDir, dir) ?? GuessRace(e.DirBase);
 
-            e.Group = RaceCn2(race) ?? "其他";
-            string ev2 = ev.Length > 0 ? AckEventCn[ev] : "语音";
+            e.Group = RaceCnOf(race) ?? "其他";
+            string eventCn = ev.Length > 0 ? AckEventCn[ev] : "语音";
             string un = unitCn ?? TranslateWords(en);
-            e.ChineseName = un + " · " + ev2;
+            e.ChineseName = un + " · " + eventCn;
         }
 
         // 战斗音效：材质 + 轻重 + 动作 + （目标）
@@ -227,7 +226,7 @@ namespace Wc3Sound
                 }
             string ev;
             if (!UiEvents.TryGetValue(en, out ev)) ev = TranslateWords(en);
-            string raceCn = race == null ? null : (race == "Generic" ? "通用" : (RaceCn2(race) ?? race));
+            string raceCn = race == null ? null : (race == "Generic" ? "通用" : (RaceCnOf(race) ?? race));
             e.ChineseName = raceCn == null ? ev : ev + "（" + raceCn + "）";
             e.Group = raceCn ?? "通用/特殊";
         }
@@ -292,12 +291,12 @@ namespace Wc3Sound
                 return;
             }
             string campPrefix = m.Groups[1].Value;
-            string stageCn = m.Groups[2].Value;            // "01" "02" …
+            string stage = m.Groups[2].Value;            // "01" "02" …
             string rest = m.Groups[3].Value;
 
             string chapter;
             if (!DialogChapter.TryGetValue(campPrefix, out chapter)) chapter = "战役" + campPrefix;
-            e.Group = chapter + " " + stageCn;
+            e.Group = chapter + " " + stage;
 
             // 把 rest 进一步拆成 Name + 后缀数字
             var m2 = Regex.Match(rest, @"^(.*?)(\d+)$");
@@ -306,9 +305,9 @@ namespace Wc3Sound
 
             // 先查常见角色表，再查目录反推出的人物名
             string unitCn = Lookup(ExtraNames, namePart) ?? Lookup(_dialogUnits, namePart);
-            string nn = unitCn ?? namePart;
+            string person = unitCn ?? namePart;
 
-            e.ChineseName = chapter + stageCn + " · " + nn + (numberPart.Length > 0 ? " · " + numberPart : "");
+            e.ChineseName = chapter + stage + " · " + person + (numberPart.Length > 0 ? " · " + numberPart : "");
         }
 
         /* ===================== 音乐 ===================== */
@@ -403,11 +402,11 @@ namespace Wc3Sound
                     break;
                 }
             }
-            string base_ = null;
+            string baseName = null;
             foreach (var t in TerrainCn.Keys.OrderByDescending(x => x.Length))
-                if (rest.StartsWith(t, StringComparison.Ordinal)) { base_ = TerrainCn[t]; break; }
-            if (base_ == null) return TranslateWords(label);
-            return base_ + (variant.Length > 0 ? "（" + variant + "）" : "");
+                if (rest.StartsWith(t, StringComparison.Ordinal)) { baseName = TerrainCn[t]; break; }
+            if (baseName == null) return TranslateWords(label);
+            return baseName + (variant.Length > 0 ? "（" + variant + "）" : "");
         }
 
         /* ===================== 英译中 ===================== */
@@ -493,7 +492,7 @@ namespace Wc3Sound
             return d.TryGetValue(key, out v) ? v : null;
         }
 
-        static string RaceCn2(string race)
+        static string RaceCnOf(string race)
         {
             if (string.IsNullOrEmpty(race)) return null;
             string v;
