@@ -17,7 +17,7 @@ namespace Wc3Sound
     {
         private const string Alias = "wc3sb";
         private static int _seq;
-        private string _alias = "wc3sb";
+        private string _alias = Alias;
         private SoundPlayer _sp;
         private System.Windows.Media.MediaPlayer _mp;
         private string _temp;
@@ -68,7 +68,7 @@ namespace Wc3Sound
 
             // 1) mciSendString
             {
-                int n = ++_seq; _alias = Alias + n;
+                _alias = Alias + ++_seq;
                 int r = mciSendString("open \"" + _temp + "\" type " + type + " alias " + _alias, null, 0, IntPtr.Zero);
                 if (r == 0)
                 {
@@ -76,7 +76,7 @@ namespace Wc3Sound
                     Backend = "MCI/" + type;
                     return "";
                 }
-                string m1 = "MCI(" + type + ") 打开失败 err=" + r + "；";
+                string mciError = "MCI(" + type + ") 打开失败 err=" + r + "；";
 
                 // 2) WPF MediaPlayer 兜底（它能解 mp3/m4a，对 MIDI 不一定行）
                 try
@@ -87,7 +87,7 @@ namespace Wc3Sound
                     Backend = "MediaPlayer";
                     return "";
                 }
-                catch (Exception ex) { return m1 + "MediaPlayer 也不行：" + ex.Message; }
+                catch (Exception ex) { return mciError + "MediaPlayer 也不行：" + ex.Message; }
             }
         }
 
@@ -137,8 +137,8 @@ namespace Wc3Sound
             {
                 var mp = new System.Windows.Media.MediaPlayer();
                 mp.Open(new Uri(tmp));
-                DateTime until = DateTime.Now;
-                while (!mp.NaturalDuration.HasTimeSpan && (DateTime.Now - until).TotalMilliseconds < 1500)
+                DateTime start = DateTime.Now;
+                while (!mp.NaturalDuration.HasTimeSpan && (DateTime.Now - start).TotalMilliseconds < 1500)
                 {
                     // 边等边处理消息：MediaPlayer 的异步打开要靠本线程的消息循环才能完成
                     System.Windows.Forms.Application.DoEvents();
