@@ -206,15 +206,15 @@ namespace Wc3Sound {
         }
         private void MakeTreeIcons() {
             _treeIcons = new ImageList { ImageSize = new Size(16, 16), ColorDepth = ColorDepth.Depth32Bit };
-            _treeIcons.Images.Add("sound", Dot(Color.FromArgb(47, 111, 237), 16));
+            _treeIcons.Images.Add("sound", Dot(Accent, 16));
             _treeIcons.Images.Add("music", Dot(Color.FromArgb(196, 122, 24), 16));
             _treeIcons.Images.Add("cat", Dot(Color.FromArgb(120, 128, 140), 16));
             _treeIcons.Images.Add("grp", Dot(Color.FromArgb(200, 205, 212), 16));
         }
         private void MakeListIcons() {
             _listIcons = new ImageList { ImageSize = new Size(16, 16), ColorDepth = ColorDepth.Depth32Bit };
-            _listIcons.Images.Add("wav", Dot(Color.FromArgb(47, 111, 237), 16));
-            _listIcons.Images.Add("mp3", Dot(Color.FromArgb(22, 143, 92), 16));
+            _listIcons.Images.Add("wav", Dot(Accent, 16));
+            _listIcons.Images.Add("mp3", Dot(Accent2, 16));
             _listIcons.Images.Add("mid", Dot(Color.FromArgb(196, 122, 24), 16));
         }
 
@@ -507,7 +507,7 @@ namespace Wc3Sound {
             try { Clipboard.SetText(s); }
             catch {
                 // 剪贴板被别的程序占着时，用数据对象再试一次
-                try { Clipboard.SetDataObject((object)s, true); } catch { SetStatus("复制失败：剪贴板被别的程序占着，请稍后再试"); return false; }
+                try { Clipboard.SetDataObject(s, true); } catch { SetStatus("复制失败：剪贴板被别的程序占着，请稍后再试"); return false; }
             }
             return true;
         }
